@@ -12,7 +12,7 @@ public static class NadawcaPlikow
 {
  /// <param name="postep">(wysłane, razem) w bajtach.</param>
  public static async Task WyslijAsync(Kanal kanal, string sciezka,
-    Action<long, long>? postep, CancellationToken ct)
+    Action<long, long>? postep = null, CancellationToken ct = default)
  {
  // The channel's semaphore keeps frames from two files from interleaving.
  await kanal.BlokadaPlikow.WaitAsync(ct); // plik po pliku: następny czeka na zwolnienie blokady

@@ -18,7 +18,7 @@ namespace ZdalnaPomoc.Wspolne;
 /// </summary>
 public static class Technik
 {
-    public static async Task<Kanal> PolaczAsync(Ustawienia u, string pin, string nazwa, Action<string>? stan, CancellationToken ct)
+    public static async Task<Kanal> PolaczAsync(Ustawienia u, string pin, string nazwa, Action<string>? stan, CancellationToken ct = default)
     {
         stan?.Invoke("Łączenie z serwerem…");
         Komunikat? para;
@@ -67,11 +67,11 @@ public static class Technik
             // Any reply other than Wybrano, including a closed channel, rejects this candidate.
             return odp is { Typ: TypKomunikatu.Wybrano } ? k : null;
         }, TimeSpan.FromSeconds(25), ct,
-           bezposrednie: u.Tryb != TrybPolaczenia.Serwer,
-           przezSerwer: u.Tryb != TrybPolaczenia.Bezposrednie
+           bezposrednio: u.Tryb != TrybPolaczenia.Serwer,
+           przekaznik: u.Tryb != TrybPolaczenia.Bezposrednie
                ? (t => Laczenie.PrzezSerwerAsync(u, para.Token, t))
                : null,
-           gniazdoSerwera: u.Tryb == TrybPolaczenia.Auto ? TimeSpan.FromSeconds(4) : TimeSpan.Zero);
+           opoznieniePrzekaznika: u.Tryb == TrybPolaczenia.Auto ? TimeSpan.FromSeconds(4) : TimeSpan.Zero);
 
         try
         {

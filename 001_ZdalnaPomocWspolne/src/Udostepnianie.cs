@@ -106,8 +106,8 @@ public sealed class Udostepnianie : IDisposable
                     await k.WyslijAsync(TypKomunikatu.Wybrano, default, t);
                     return k;
                 }, TimeSpan.FromSeconds(25), ct,
-                   bezposrednie: u.Tryb != TrybPolaczenia.Serwer,
-                   przezSerwer: u.Tryb != TrybPolaczenia.Bezposrednie
+                   bezposrednio: u.Tryb != TrybPolaczenia.Serwer,
+                   przekaznik: u.Tryb != TrybPolaczenia.Bezposrednie
                        ? (t => Laczenie.PrzezSerwerAsync(u, para.Token, t))
                        : null);
 
