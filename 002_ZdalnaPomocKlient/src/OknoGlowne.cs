@@ -205,7 +205,7 @@ internal sealed class OknoGlowne : Form
             // Continuations run asynchronously, so the awaiting background code does not resume
             // inline inside the UI callback.
             var odpowiedz = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            ct.Register(() => odpowiedz.TrySetResult(false));
+            using var rejestracja = ct.Register(() => odpowiedz.TrySetResult(false));
             Ui(() =>
             {
                 Activate();
