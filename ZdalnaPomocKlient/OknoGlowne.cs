@@ -4,7 +4,7 @@
  * network work then runs on a thread-pool task, and screen updates are posted back to the window's
  * thread through Ui. While sharing runs, _ctsHosta is set and the same button stops it.
  * _kanalHosta holds the live session's channel so the file button can send over it. Each
- * successful helper connection opens its own OknoRemote-style window, OknoZdalne, and closing the
+ * successful helper connection opens its own window, OknoZdalne, and closing the
  * main window cancels sharing.
  */
 using ZdalnaPomoc.Wspolne;

@@ -18,18 +18,13 @@ public sealed class Kanal : IDisposable
     /// <summary>
     /// 64 MiB, the default upper bound for one frame's data.
     /// </summary>
-    public const int MaksRozmiar
-
- = 67108864;
+    public const int MaksRozmiar = 67108864;
 
     private readonly Stream _strumien;
     private readonly SemaphoreSlim _zapis = new(1, 1);
     public string AdresZdalny { get; }
-    public bool PrzezSerwer { get { return AdresZdalny == "serwer pośredniczący";
-
-    } }
-    public SemaphoreSlim BlokadaPlikow
- { get; } = new(1, 1);
+    public bool PrzezSerwer => AdresZdalny == Laczenie.AdresPrzekaznika;
+    public SemaphoreSlim BlokadaPlikow { get; } = new(1, 1);
 
     private int _zamkniety;
 
@@ -40,23 +35,20 @@ public sealed class Kanal : IDisposable
 
     public async Task WyslijAsync(TypKomunikatu typ, ReadOnlyMemory<byte> dane = default, CancellationToken ct = default)
     {
-        { 
-            var naglowek = 
-            new byte[5];
-            naglowek[0] = (byte)typ;
-            BinaryPrimitives.WriteInt32LittleEndian(naglowek.AsSpan(1), dane.Length);
-            // Header, data and flush all happen under one lock, so concurrent senders cannot
-            // interleave frames.
-            await _zapis.WaitAsync(ct);
-            try
-            {
-                await _strumien.WriteAsync(naglowek, ct);
-                if (!dane.IsEmpty)
-                    await _strumien.WriteAsync(dane, ct);
-                await _strumien.FlushAsync(ct);
-            }
-            finally { _zapis.Release(); }
+        var naglowek = new byte[5];
+        naglowek[0] = (byte)typ;
+        BinaryPrimitives.WriteInt32LittleEndian(naglowek.AsSpan(1), dane.Length);
+        // Header, data and flush all happen under one lock, so concurrent senders cannot
+        // interleave frames.
+        await _zapis.WaitAsync(ct);
+        try
+        {
+            await _strumien.WriteAsync(naglowek, ct);
+            if (!dane.IsEmpty)
+                await _strumien.WriteAsync(dane, ct);
+            await _strumien.FlushAsync(ct);
         }
+        finally { _zapis.Release(); }
     }
 
     /// <summary>null = połączenie zamknięte.</summary>

@@ -248,10 +248,12 @@ public sealed class Posrednik
             // second side had already paired, the handler waits for the copy to finish instead.
             try { await p.Koniec.Task.WaitAsync(limit.Token); }
             catch (OperationCanceledException)
-            { bool juzSparowano;
-              lock (p) { juzSparowano = p.Sparowano; p.Sparowano = true; }
-              // druga strona dołączyła równo z upływem limitu — czekamy na koniec przekazywania
-              if (juzSparowano) await p.Koniec.Task.WaitAsync(ct); }
+            {
+                bool juzSparowano;
+                lock (p) { juzSparowano = p.Sparowano; p.Sparowano = true; }
+                // druga strona dołączyła równo z upływem limitu — czekamy na koniec przekazywania
+                if (juzSparowano) await p.Koniec.Task.WaitAsync(ct);
+            }
             _przekazy.TryRemove(k.Token, out _);
             return;
         }

@@ -6,6 +6,12 @@
  * than cancellation of ct, starts a fresh round with a new PIN, while PinZmieniony and Stan report
  * progress.
  */
+using System.Net.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+
 namespace ZdalnaPomoc.Wspolne;
 
 /// <summary>
@@ -24,7 +30,7 @@ public sealed class Udostepnianie : IDisposable
     /// Created once per object, so every PIN round sends the same fingerprint in its host message;
     /// Dispose releases it, so it must outlive any wait.
     /// </summary>
-    private readonly System.Security.Cryptography.X509Certificates.X509Certificate2 _cert = Tls.NowyCertyfikat("ZdalnaPomoc");
+    private readonly X509Certificate2 _cert = Tls.NowyCertyfikat("ZdalnaPomoc");
 
     /// <summary>
     /// Czeka na technika, za każdym razem z nowym PIN-em, aż ktoś się połączy i zgodę wyrazi
@@ -75,14 +81,14 @@ public sealed class Udostepnianie : IDisposable
                 // żeby nie powstał drugi kanał do udostępnianego ekranu.
                 var wybrano = 0;
                 var technik = "?";
-                var tokenBajty = System.Text.Encoding.UTF8.GetBytes(para.Token);
+                var tokenBajty = Encoding.UTF8.GetBytes(para.Token);
                 // Tryb Serwer disables direct candidates, Bezposrednie disables the relayed one,
                 // and Auto allows both; the callback returns null to reject a candidate and the
                 // channel to accept it.
                 var kanal = await Laczenie.ZestawAsync(port, Gniazda.Kandydaci(para), async (strumien, adres, t) =>
                 {
-                    var ssl = new System.Net.Security.SslStream(strumien, false);
-                    await ssl.AuthenticateAsServerAsync(new System.Net.Security.SslServerAuthenticationOptions
+                    var ssl = new SslStream(strumien, false);
+                    await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
                     {
                         ServerCertificate = _cert,
                     }, t);
@@ -91,16 +97,16 @@ public sealed class Udostepnianie : IDisposable
                     var powitanie = await k.OdbierzAsync(t, 4096);
                     if (powitanie == null || powitanie.Value.Typ != TypKomunikatu.Powitanie)
                         return null;
-                    var c = System.Text.Json.JsonSerializer.Deserialize<Komunikat>(powitanie.Value.Dane, LinieJson.Opcje);
+                    var c = JsonSerializer.Deserialize<Komunikat>(powitanie.Value.Dane, LinieJson.Opcje);
                     // FixedTimeEquals takes the same time whichever byte differs and returns false
                     // on a length mismatch, so a wrong token is dropped without revealing how much
                     // of it matched.
-                    if (c?.Token == null || !System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
-                        System.Text.Encoding.UTF8.GetBytes(c.Token), tokenBajty))
+                    if (c?.Token == null || !CryptographicOperations.FixedTimeEquals(
+                        Encoding.UTF8.GetBytes(c.Token), tokenBajty))
                         return null;
 
                     // Tylko pierwszy połączony jest brany pod uwagę.
-                    if (System.Threading.Interlocked.CompareExchange(ref wybrano, 1, 0) != 0)
+                    if (Interlocked.CompareExchange(ref wybrano, 1, 0) != 0)
                         return null;
                     technik = Oczysc(c.Nazwa);
                     await k.WyslijAsync(TypKomunikatu.Wybrano, default, t);
