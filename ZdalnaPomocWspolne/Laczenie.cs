@@ -16,10 +16,10 @@ namespace ZdalnaPomoc.Wspolne;
 /// przejdzie uzgodnienie kanału; pozostałe są porzucane.</summary>
 public static class Laczenie
 {
- /// <summary>
- /// Label passed to uzgodnij as the address of the relayed stream.
- /// </summary>
- public const string AdresPrzekaznika = "serwer pośredniczący";
+    /// <summary>
+    /// Label passed to uzgodnij as the address of the relayed stream.
+    /// </summary>
+    public const string AdresPrzekaznika = "serwer pośredniczący";
 
     /// <summary>Łączy się z serwerem i prosi o przekazywanie ruchu pod podanym tokenem;
     /// po potwierdzeniu zwraca strumień tego połączenia.</summary>
